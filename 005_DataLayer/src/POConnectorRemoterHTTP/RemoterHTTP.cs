@@ -80,6 +80,7 @@ namespace POConnectorRemoterHTTP
 				// The cache is filled before the watcher is created. FileDependency throws if the
 				// configured file name does not exist.
 				configFileHandler = new FileDependency(configFileName);
+				configFileHandler.OnFileChange += new FileDependency.FileChange(configFileHandler_OnFileChange);
 			}
 			catch(Exception ex)
 			{
