@@ -6,6 +6,7 @@ using fwEventlog;
 using POConfig;
 using POConnectorRemoterHTTP;
 using fwError.Error;
+using PODirectory;
 
 namespace Example
 {
@@ -35,8 +36,19 @@ namespace Example
 						Console.WriteLine("{0}\n{1}\n{2}", number, source, description);
 						return 1;
 					}
+				case "userdata":
+				case "clean":
+					POUsers users = new POUsers();
+					if (args[0] == "clean")
+						users.Clean();
+					else
+						Print(users.GetUserData(args[1]));
+					// POUsers' finalizer closes its connections, which SqlClient refuses once their
+					// pool has been finalized at exit; the process ends them instead.
+					GC.SuppressFinalize(users);
+					return 0;
 			}
-			Console.Error.WriteLine("usage: Example.exe log MESSAGE TYPE SOURCE | config SECTION | remote USERID XML REQUESTTYPE MAILSERVER");
+			Console.Error.WriteLine("usage: Example.exe log MESSAGE TYPE SOURCE | config SECTION | remote USERID XML REQUESTTYPE MAILSERVER | userdata HOSTUSERID | clean");
 			return 2;
 		}
 

@@ -293,9 +293,10 @@ namespace SqlServer
 			for (int i = 0; i < statements.Count; i++)
 			{
 				long count;
+				ushort command;
 				try
 				{
-					count = Statement(answer, statements[i], parameters);
+					count = Statement(answer, statements[i], parameters, out command);
 				}
 				catch (SqliteException e)
 				{
@@ -304,9 +305,9 @@ namespace SqlServer
 					break;
 				}
 				if (rpc || i < statements.Count - 1)
-					answer.Done(done, DONE_MORE | DONE_COUNT, count);
+					answer.Done(done, DONE_MORE | DONE_COUNT, count, command);
 				else
-					answer.Done(DONE, DONE_COUNT, count);
+					answer.Done(DONE, DONE_COUNT, count, command);
 			}
 			if (rpc)
 			{
@@ -339,10 +340,12 @@ namespace SqlServer
 		}
 
 		/// <summary>
-		/// Runs one statement; a result set goes into the answer. Returns its row count.
+		/// Runs one statement; a result set goes into the answer. Returns its row count, and as
+		/// command 0xC1 (SELECT) for a result set, so that SqlClient leaves it out of RecordsAffected.
 		/// </summary>
-		static long Statement(Tokens answer, string sql, Dictionary<string, object> parameters)
+		static long Statement(Tokens answer, string sql, Dictionary<string, object> parameters, out ushort curCmd)
 		{
+			curCmd = 0;
 			using (SqliteCommand command = db.CreateCommand())
 			{
 				command.CommandText = sql;
@@ -352,6 +355,7 @@ namespace SqlServer
 				{
 					if (reader.FieldCount == 0)
 						return reader.RecordsAffected;
+					curCmd = 0xC1;
 					int columns = reader.FieldCount;
 					// Integer columns go as INTN of 4 bytes, or 8 when declared BIGINT or a value
 					// needs it; anything else goes as NVARCHAR text.
@@ -425,11 +429,11 @@ namespace SqlServer
 				Token(0xE3, Concat(new byte[] { type }, newValue, oldValue));
 			}
 
-			internal void Done(byte token, ushort status, long count)
+			internal void Done(byte token, ushort status, long count, ushort command = 0)
 			{
 				w.Write(token);
 				w.Write(status);
-				w.Write((ushort)0);
+				w.Write(command);
 				w.Write(count);
 			}
 
