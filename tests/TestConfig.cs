@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -36,7 +37,21 @@ namespace Tests
 			string text = File.ReadAllText(ConfigFile);
 			int start = text.IndexOf("<mPimRoutingUrl>") + "<mPimRoutingUrl>".Length;
 			int end = text.IndexOf("</mPimRoutingUrl>");
-			File.WriteAllText(ConfigFile, text.Substring(0, start) + url + text.Substring(end));
+			// A write that meets the watcher's reload fails with a sharing violation: write again,
+			// then give the reload time to finish.
+			for (int i = 0; ; i++)
+			{
+				try
+				{
+					File.WriteAllText(ConfigFile, text.Substring(0, start) + url + text.Substring(end));
+					break;
+				}
+				catch (IOException) when (i < 20)
+				{
+					Thread.Sleep(100);
+				}
+			}
+			Thread.Sleep(500);
 		}
 	}
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Xml;
-using NotConBTI;
+using ElnoTorBTI;
 
 namespace elnotor
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Xml;
-using NotConBTI;
+using ElnoTorBTI;
 
 namespace elnotor
 {

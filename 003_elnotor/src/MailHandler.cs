@@ -167,7 +167,7 @@ namespace elnotor
 						case DELIVERED: break;
 						case ATTACHMENT: table.Add( KEY_ATTACHMENT, nd.InnerText);break;
 						case TO       : 
-							string to = "/Data/To/";
+							string to = "";
 							if( (helpNode = nd.SelectSingleNode(to + EMAIL)) != null )
 							{
 								if( table.ContainsKey( KEY_TO ) )
@@ -192,7 +192,7 @@ namespace elnotor
 							}
 							break;
 						case CC       : 
-							string cc = "/Data/Cc/";
+							string cc = "";
 							if( (helpNode = nd.SelectSingleNode(cc + EMAIL)) != null)
 							{
 								if( table.ContainsKey( KEY_CC ) )
@@ -217,7 +217,7 @@ namespace elnotor
 							}
 							break;
 						case BCC      : 
-							string bcc = "/Data/Bcc/";
+							string bcc = "";
 							if( (helpNode = nd.SelectSingleNode(bcc + EMAIL)) != null)
 							{
 								if( table.ContainsKey( KEY_BCC ) )
