@@ -94,7 +94,7 @@ namespace Tests
 			foreach (string cacheId in new[] { "11", "13", "21" })
 				File.WriteAllText(Path.Combine(Db.CacheFolder, cacheId), "");
 
-			ScheduledWorker worker = Worker(false);
+			ScheduledWorker worker = Worker();
 			worker.DoWork(null, null);
 			worker.StopService();
 
@@ -111,7 +111,7 @@ namespace Tests
 		{
 			Db.Run("INSERT INTO fwtSessionData VALUES ('X1', 'g_store:cacheid', 'abc')");
 
-			ScheduledWorker worker = Worker(false);
+			ScheduledWorker worker = Worker();
 			worker.DoWork(null, null);
 			worker.StopService();
 
@@ -131,10 +131,10 @@ namespace Tests
 			Assert.Equal(EventLogEntryType.Error, entry.EntryType);
 		}
 
-		private static ScheduledWorker Worker(bool cacheMailSession)
+		private static ScheduledWorker Worker()
 		{
 			string connection = Db.Connection;
-			ScheduledWorker worker = new ScheduledWorker(connection, connection, 0, "Scheduled Worker", "Cleans the Session Database", "", "", DateTime.Now, cacheMailSession);
+			ScheduledWorker worker = new ScheduledWorker(connection, connection, 0, "Scheduled Worker", "Cleans the Session Database", "", "", DateTime.Now, false);
 			worker.StartService();
 			return worker;
 		}

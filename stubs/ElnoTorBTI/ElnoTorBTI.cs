@@ -217,6 +217,7 @@ namespace ElnoTorBTI
 		/// </summary>
 		internal string Deliver(string command, string user, IDictionary<int, string> fields)
 		{
+			// the sender needs a mailbox too: a missing User is an error
 			Folder(user, "inbox");
 			fields[KEY_NAME] = user;
 			fields[KEY_EMAIL] = user;

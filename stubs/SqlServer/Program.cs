@@ -361,7 +361,10 @@ namespace SqlServer
 					// needs it; anything else goes as NVARCHAR text.
 					int[] sizes = new int[columns];
 					for (int i = 0; i < columns; i++)
-						sizes[i] = reader.GetDataTypeName(i).ToUpperInvariant().Contains("INT") ? (reader.GetDataTypeName(i).ToUpperInvariant().Contains("BIGINT") ? 8 : 4) : 0;
+					{
+						string declared = reader.GetDataTypeName(i).ToUpperInvariant();
+						sizes[i] = declared.Contains("BIGINT") ? 8 : declared.Contains("INT") ? 4 : 0;
+					}
 					List<object[]> rows = new List<object[]>();
 					while (reader.Read())
 					{
