@@ -38,14 +38,13 @@ namespace Example
 					}
 				case "userdata":
 				case "clean":
-					POUsers users = new POUsers();
-					if (args[0] == "clean")
-						users.Clean();
-					else
-						Print(users.GetUserData(args[1]));
-					// POUsers' finalizer closes its connections, which SqlClient refuses once their
-					// pool has been finalized at exit; the process ends them instead.
-					GC.SuppressFinalize(users);
+					using (POUsers users = new POUsers())
+					{
+						if (args[0] == "clean")
+							users.Clean();
+						else
+							Print(users.GetUserData(args[1]));
+					}
 					return 0;
 			}
 			Console.Error.WriteLine("usage: Example.exe log MESSAGE TYPE SOURCE | config SECTION | remote USERID XML REQUESTTYPE MAILSERVER | userdata HOSTUSERID | clean");

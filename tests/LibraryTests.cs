@@ -70,14 +70,18 @@ namespace Tests
 		}
 
 		[Fact]
-		public void MissingFileThrowsOnFirstRead()
+		public void MissingFileThrowsAndIsReadOnceItIsThere()
 		{
 			TestConfig.Init();
-			Environment.SetEnvironmentVariable("global:hostconfigfile", "/nonexistent/POConfig.xml");
+			string later = Path.Combine(TestConfig.Folder, "later.xml");
+			Environment.SetEnvironmentVariable("global:hostconfigfile", later);
 			try
 			{
 				POConfigFile config = new POConfigFile();
 				Assert.ThrowsAny<IOException>(() => config.GetSectionArray("root"));
+
+				File.Copy(TestConfig.ConfigFile, later);
+				Assert.Single(config.GetSectionArray("root"));
 			}
 			finally
 			{

@@ -35,12 +35,13 @@ namespace Tests
 		[Fact]
 		public void MailGoesToEveryRecipientAndIsRepliedAndRead()
 		{
-			string bob = "b" + user, cho = "c" + user, dan = "d" + user;
-			Run("MAIL", "ADD", "", Data("<Action>SEND</Action><To><Email>" + bob + "</Email></To><To><Email></Email><Name>" + cho + "</Name></To><Cc><Email>" + dan + "</Email></Cc><Subject>Hi</Subject><Body>Text</Body>"));
+			string bob = "b" + user, cho = "c" + user, dan = "d" + user, eve = "e" + user, fay = "f" + user, gus = "g" + user;
+			Run("MAIL", "ADD", "", Data("<Action>SEND</Action><To><Email>" + bob + "</Email></To><To><Email></Email><Name>" + cho + "</Name></To><Cc><Email>" + dan + "</Email></Cc><Cc><Email>" + eve + "</Email></Cc>" +
+				"<Bcc><Email>" + fay + "</Email></Bcc><Bcc><Email>" + gus + "</Email></Bcc><Subject>Hi</Subject><Body>Text</Body>"));
 
 			string received = Ids(Run("FOLDER", "LISTING", "INBOX", Data("", cho))).Single();
-			Assert.Single(Ids(Run("FOLDER", "LISTING", "INBOX", Data("", bob))));
-			Assert.Single(Ids(Run("FOLDER", "LISTING", "INBOX", Data("", dan))));
+			foreach (string other in new[] { bob, dan, eve, fay, gus })
+				Assert.Single(Ids(Run("FOLDER", "LISTING", "INBOX", Data("", other))));
 
 			Run("MAIL", "ADD", received, Data("<Action>REPLY</Action><Body>Thanks</Body>", cho));
 			string reply = Run("FOLDER", "LISTING", "INBOX", Data(""));
@@ -68,12 +69,13 @@ namespace Tests
 		[Fact]
 		public void TaskIsAddedEditedShownAndDeleted()
 		{
-			string id = Ids(Run("TASKS", "ADD", "", Data("<Subject>Report</Subject><DueDate>12/20/2026</DueDate>"))).Single();
+			string id = Ids(Run("TASKS", "ADD", "", Data("<Subject>Report</Subject><DateCompleted>12/21/2026</DateCompleted><DueDate>12/20/2026</DueDate>"))).Single();
 
 			Run("TASKS", "EDIT", id, Data("<Status>2</Status>"));
 			string shown = Run("TASKS", "SHOW", id, Data(""));
 			Assert.Equal("Report", Field(shown, 501));
 			Assert.Equal("2026-12-20", Field(shown, 502));
+			Assert.Equal("2026-12-21", Field(shown, 503));
 			Assert.Equal("2", Field(shown, 505));
 
 			Run("TASKS", "DELETE", id, Data(""));
@@ -105,6 +107,7 @@ namespace Tests
 			Assert.Equal("Ray", Field(shown, 201));
 			Assert.Equal("2", Field(shown, 228));
 			Assert.Equal("555", Field(shown, 216));
+			Assert.Contains("<Response code=\"1\" />", Run("CONTACTS", "EDIT", id, Data("<Email>a@x</Email><Email>b@x</Email>")));
 		}
 
 		[Fact]

@@ -164,10 +164,12 @@ namespace Tests
 		{
 			Db.Run("INSERT OR REPLACE INTO fwtUser VALUES (100, 'ann')\nINSERT OR REPLACE INTO fwtUser VALUES (101, 'gone')");
 
-			new POUsers().Clean();
+			POUsers users = new POUsers();
+			users.Clean();
 
 			Assert.Equal(1, Db.Count("Select Count(*) From fwtUser Where HostUserID = 100"));
 			Assert.Equal(0, Db.Count("Select Count(*) From fwtUser Where HostUserID = 101"));
+			Assert.Contains("firstname|#|Ann", users.GetUserData("100"));
 		}
 	}
 }

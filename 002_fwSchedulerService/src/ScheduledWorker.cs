@@ -279,6 +279,9 @@ namespace fwScheduler.Service
 				}
 			}
 
+			//Close the event log, removing the source if this worker created it
+			DeleteLogClass();
+
 			// Suppressing the finalizer stops it from running StopService a second time.
 			GC.SuppressFinalize( this );
 		}

@@ -58,13 +58,14 @@ namespace fwScheduler.Service
 				/// databases name it
 				sessionDbName = dbRouting.GetSessionConnection( 1 );
 				// The OLE DB "Provider=...;" entry is cut out because SqlConnection rejects that
-				// keyword. The entry runs from "Provider" up to the next ';'; if it is the last
-				// one with no ';' after it, endIndexOf is -1 and Substring(0) keeps the whole
-				// string.
+				// keyword. The entry runs from "Provider" up to the next ';', or to the end of the
+				// string when it is the last one with no ';' after it.
 				int indexOf = sessionDbName.IndexOf("Provider");
 				if (indexOf != -1)
 				{
 					int endIndexOf = sessionDbName.IndexOf(";", indexOf);
+					if (endIndexOf == -1)
+						endIndexOf = sessionDbName.Length - 1;
 					if (indexOf == 0)
 						sessionDbName = sessionDbName.Substring(endIndexOf + 1);
 					else
@@ -77,6 +78,8 @@ namespace fwScheduler.Service
 				if (indexOf != -1)
 				{
 					int endIndexOf = architectDbName.IndexOf(";", indexOf);
+					if (endIndexOf == -1)
+						endIndexOf = architectDbName.Length - 1;
 					if (indexOf == 0)
 						architectDbName = architectDbName.Substring(endIndexOf + 1);
 					else

@@ -122,6 +122,7 @@ namespace elnotor
 			try
 			{
 				XmlDocument	doc	= new XmlDocument();
+				doc.XmlResolver	= null;
 
 				doc.LoadXml(xml);
 				
@@ -179,8 +180,8 @@ namespace elnotor
 					}
 					case 5:
 					{
-						// Hashtable.Add throws if the same tag appears twice. The empty catch then
-						// ends parsing, and the remaining elements are dropped.
+						// Hashtable.Add throws if the same tag appears twice, and the request
+						// answers the error.
 						table.Add(KEY_LOCATION, node.InnerText);
 						break;
 					}
@@ -236,6 +237,7 @@ namespace elnotor
 			}
 			catch(Exception)
 			{
+				throw;
 			}
 		}
 	}

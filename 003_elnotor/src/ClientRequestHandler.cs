@@ -4,6 +4,7 @@ using System.Collections;
 using System.Reflection;
 using System.Threading;
 using System.Globalization;
+using System.Security;
 
 namespace elnotor
 {
@@ -67,11 +68,11 @@ namespace elnotor
 		{
 			StringBuilder m_Error = new StringBuilder();
 			m_Error.Append("<MoExch><Response code=\"1\" /><Result>");
-			m_Error.AppendFormat("<Remarks>{0}</Remarks>",remarks);
-			m_Error.AppendFormat("<Module>{0}</Module>",module);
-			m_Error.AppendFormat("<Command>{0}</Command>",command);
+			m_Error.AppendFormat("<Remarks>{0}</Remarks>",SecurityElement.Escape(remarks));
+			m_Error.AppendFormat("<Module>{0}</Module>",SecurityElement.Escape(module));
+			m_Error.AppendFormat("<Command>{0}</Command>",SecurityElement.Escape(command));
 			m_Error.Append("<Total>0</Total>");
-			m_Error.AppendFormat("<Error><ErrId>{0}</ErrId><ErrDesc>{1}</ErrDesc></Error>",0,message);
+			m_Error.AppendFormat("<Error><ErrId>{0}</ErrId><ErrDesc>{1}</ErrDesc></Error>",0,SecurityElement.Escape(message));
 			m_Error.Append("</Result></MoExch>");
 			return m_Error.ToString();
 		}

@@ -153,6 +153,7 @@ namespace elnotor
 			try
 			{
 				XmlDocument	doc	= new XmlDocument();
+				doc.XmlResolver	= null;
 
 				doc.LoadXml(xml);
 				XmlNode		root	= doc.DocumentElement;
@@ -296,6 +297,7 @@ namespace elnotor
 			}
 			catch(Exception)
 			{
+				throw;
 			}
 		}
 	}

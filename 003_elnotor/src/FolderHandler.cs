@@ -172,7 +172,7 @@ namespace elnotor
 						case FILTER   :
 						{
 							filter = Formatter.FormatDate(nd.InnerText);
-							if (nd.Attributes.Count > 0)
+							if (nd.Attributes.GetNamedItem(FILTER_TYPE) != null)
 							{
 								filterT = nd.Attributes.GetNamedItem(FILTER_TYPE).Value;
 								switch(filterT)
@@ -207,6 +207,7 @@ namespace elnotor
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 		}	
 		#endregion

@@ -43,6 +43,7 @@ namespace elnotor
 		protected override void GetXmlData(string xml)
 		{
 			XmlDocument	doc	= new XmlDocument();
+			doc.XmlResolver	= null;
 			doc.LoadXml(xml);
 				
 			XmlNode		root = doc.DocumentElement;

@@ -173,13 +173,13 @@ namespace elnotor
 								if( table.ContainsKey( KEY_TO ) )
 								{
 									if (helpNode.InnerText == "")
-										helpNode = nd.SelectSingleNode(to + NAME);
+										helpNode = nd.SelectSingleNode(to + NAME) ?? helpNode;
 									table[ KEY_TO ] = table[ KEY_TO ] + ";" + helpNode.InnerText + "|#|0";
 								}
 								else
 								{
 									if (helpNode.InnerText == "")
-										helpNode = nd.SelectSingleNode(to + NAME);
+										helpNode = nd.SelectSingleNode(to + NAME) ?? helpNode;
 									table.Add( KEY_TO, helpNode.InnerText + "|#|0");
 								}
 							}
@@ -198,13 +198,13 @@ namespace elnotor
 								if( table.ContainsKey( KEY_CC ) )
 								{
 									if (helpNode.InnerText == "")
-										helpNode = nd.SelectSingleNode(cc + NAME);
+										helpNode = nd.SelectSingleNode(cc + NAME) ?? helpNode;
 									table[ KEY_CC ] = table[ KEY_CC ] + ";" + helpNode.InnerText + "|#|0";
 								}
 								else
 								{
 									if (helpNode.InnerText == "")
-										helpNode = nd.SelectSingleNode(cc + NAME);
+										helpNode = nd.SelectSingleNode(cc + NAME) ?? helpNode;
 									table.Add( KEY_CC, helpNode.InnerText + "|#|0");
 								}
 							}
@@ -223,13 +223,13 @@ namespace elnotor
 								if( table.ContainsKey( KEY_BCC ) )
 								{
 									if (helpNode.InnerText == "")
-										helpNode = nd.SelectSingleNode(bcc + NAME);
+										helpNode = nd.SelectSingleNode(bcc + NAME) ?? helpNode;
 									table[ KEY_BCC ] = table[ KEY_BCC ] + ";" + helpNode.InnerText + "|#|0";
 								}
 								else
 								{
 									if (helpNode.InnerText == "")
-										helpNode = nd.SelectSingleNode(bcc + NAME);
+										helpNode = nd.SelectSingleNode(bcc + NAME) ?? helpNode;
 									table.Add( KEY_BCC, helpNode.InnerText + "|#|0");
 								}
 							}

@@ -81,6 +81,7 @@ namespace elnotor
 			try
 			{
 				XmlDocument	doc		= new XmlDocument();
+				doc.XmlResolver	= null;
 
 				doc.LoadXml(xml);
 
@@ -103,8 +104,8 @@ namespace elnotor
 					}
 					case START:
 					{
-						// int.Parse throws on empty or non-numeric text. The empty catch then
-						// stops reading any elements that follow.
+						// int.Parse throws on empty or non-numeric text, and the request answers
+						// the error.
 						start	= int.Parse(node.InnerText);
 						break;
 					}
@@ -123,6 +124,7 @@ namespace elnotor
 			}
 			catch(Exception)
 			{
+				throw;
 			}
 		}
 	}

@@ -39,7 +39,7 @@ namespace elnotor
 		internal const int	KEY_SUBJECT			= 501;
 		internal const int	KEY_DESCRIPTION		= 511;
 		internal const int	KEY_COMPLETE		= 507;
-		internal const int	KEY_DATE_COMPLETED	= 501;
+		internal const int	KEY_DATE_COMPLETED	= 503;
 		#endregion
 
 		private string		user				= null;
@@ -112,11 +112,12 @@ namespace elnotor
 				TagTables.TaskTags = tags;
 			}
 
-			// Any exception, including a duplicate key from Hashtable.Add, ends parsing. The keys
-			// added so far are kept.
+			// Any exception, including a duplicate key from Hashtable.Add, ends parsing and goes on
+			// to ExecuteQuery, which answers the error.
 			try
 			{
 				XmlDocument	doc	= new XmlDocument();
+				doc.XmlResolver	= null;
 
 				doc.LoadXml(xml);
 				
@@ -143,7 +144,7 @@ namespace elnotor
 					case 2:
 					{
 						// The text is trimmed before int.Parse. Empty or non-numeric text throws,
-						// and parsing of later elements stops.
+						// and the request answers the error.
 						start	= int.Parse(node.InnerText.Trim());
 						break;
 					}
@@ -203,7 +204,7 @@ namespace elnotor
 					}
 					case 13:
 					{
-						table.Add(KEY_SUBJECT, Formatter.FormatDate(node.InnerText));
+						table.Add(KEY_DATE_COMPLETED, Formatter.FormatDate(node.InnerText));
 						break;
 					}
 					}
@@ -211,6 +212,7 @@ namespace elnotor
 			}
 			catch(Exception)
 			{
+				throw;
 			}
 		}
 	}

@@ -74,6 +74,9 @@ namespace fwEventlog
             }
             finally
             {
+                //release the event log's handle
+                if (eventLog != null)
+                    eventLog.Close();
                 eventLog = null;
             }
         }

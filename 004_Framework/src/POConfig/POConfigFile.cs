@@ -126,6 +126,8 @@ namespace POConfig
 			} 
 			catch (Exception e) 
 			{
+				// A failed load leaves no document, so the next call loads the file again.
+				configFile = null;
 				throw e; 
 			}
 		}
@@ -223,8 +225,8 @@ namespace POConfig
 
 			try 
 			{
-				// The file is loaded once, on first use. Later edits to the file are not seen
-				// until Load is called again.
+				// The file is loaded once, on first use (again after a failed load). Later edits
+				// to the file are not seen until Load is called again.
 				if (configFile == null)
 					Load();
 			

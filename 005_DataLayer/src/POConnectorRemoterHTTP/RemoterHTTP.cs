@@ -70,7 +70,7 @@ namespace POConnectorRemoterHTTP
 			ReaderWriterLock rwl = new ReaderWriterLock();
 			try
 			{
-				rwl.AcquireWriterLock(new TimeSpan(ML_LOCK_TIMESPAN));
+				rwl.AcquireWriterLock(TimeSpan.FromMilliseconds(ML_LOCK_TIMESPAN));
 				POConfigFile ConfigFile = new POConfigFile();
 				configFileName = ConfigFile.getConfigFileName();
 				ConfigFile = null;
@@ -117,7 +117,7 @@ namespace POConnectorRemoterHTTP
 			ReaderWriterLock rwl = new ReaderWriterLock();
 			try
 			{
-				rwl.AcquireWriterLock(new TimeSpan(ML_LOCK_TIMESPAN));
+				rwl.AcquireWriterLock(TimeSpan.FromMilliseconds(ML_LOCK_TIMESPAN));
 				SetCache();
 			}
 			finally
@@ -142,12 +142,12 @@ namespace POConnectorRemoterHTTP
 		public string Execute(string userId, string contentXML, string requestType, string mailServerName)
 		{
 			WebRequest req;
-			WebResponse res;
+			WebResponse res = null;
 			Stream strm, resstrm;
 			Encoding enc;
 			byte[] data;
 			StringBuilder returnedData = null;
-			StreamReader strmRdr;
+			StreamReader strmRdr = null;
 			//create the reader lock and copy the routingUrl;
 			ReaderWriterLock rwl = new ReaderWriterLock();
 	
@@ -161,7 +161,7 @@ namespace POConnectorRemoterHTTP
 				data = Encoding.Unicode.GetBytes(contentXML);
 				//acquire a reader lock for the duration of this method to copy 
 				//the router url, that may be changed by the  configFile handler
-				rwl.AcquireReaderLock(new TimeSpan(ML_LOCK_TIMESPAN));
+				rwl.AcquireReaderLock(TimeSpan.FromMilliseconds(ML_LOCK_TIMESPAN));
 				//create a WebRequest object
 				errNum = MI_ERR_CREATINGWEBREQUEST;
 				// httpRouterURL must parse as a URI, otherwise the failure is reported as 52304.
@@ -190,8 +190,13 @@ namespace POConnectorRemoterHTTP
 				//Send the data to the server by writing the requestbody
 				errNum = MI_ERR_EXECUTEFAILED;
 				strm=req.GetRequestStream();
-				strm.Write(data,0,data.Length);
-				strm.Close();
+				// The stream is closed even when writing throws; an error in closing it is
+				// reported like the write's.
+				using(strm)
+				{
+					strm.Write(data,0,data.Length);
+					strm.Close();
+				}
 				//Set a large timeout because we can't predict how long the request will take
 				req.Timeout = 90000;
 				//Get the response object
@@ -241,6 +246,8 @@ namespace POConnectorRemoterHTTP
 					hstParam.Add("webresponse",e.Response.ToString());
 				else
 					hstParam.Add("webresponse","null");
+				// An error answer's response is closed too.
+				if(e.Response!=null) e.Response.Close();
 				// returnedData is non-null only once reading the response has begun. UrlEncode
 				// keeps the partial text inside one parameter value.
 				if(returnedData!=null)
@@ -283,6 +290,9 @@ namespace POConnectorRemoterHTTP
 					if(rwl.IsReaderLockHeld) rwl.ReleaseReaderLock();
 					rwl=null;
 				}
+				// Closes the reader and response that an exception left open.
+				if(strmRdr!=null) strmRdr.Close();
+				if(res!=null) res.Close();
 			}
 			// Reached only on success, so returnedData is set here.
 			return returnedData.ToString();

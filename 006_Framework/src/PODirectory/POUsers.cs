@@ -20,7 +20,7 @@ namespace PODirectory
 	/// <summary>
 	/// Summary description for PODirectory.
 	/// </summary>
-	public class POUsers : IDirectoryCleaner, IDirectoryQuery
+	public class POUsers : IDirectoryCleaner, IDirectoryQuery, IDisposable
 	{
 		SqlConnection conMC;
 		SqlConnection conDir; 
@@ -68,6 +68,9 @@ namespace PODirectory
 				if(iProvIdx != -1)
 				{
 					int semiColonPosition = directoryConnection.IndexOf(";", iProvIdx);
+					// A last entry with no ';' after it runs to the end of the string.
+					if(semiColonPosition == -1)
+						semiColonPosition = directoryConnection.Length - 1;
 					if(iProvIdx == 0)
 						directoryConnection = directoryConnection.Substring(semiColonPosition+1);
 					else
@@ -79,6 +82,9 @@ namespace PODirectory
 			}
 			catch(Exception ex)
 			{
+				// The user database connection is not left open when the directory one fails.
+				if(conMC != null)
+					conMC.Close();
 				throw ex;
 			}
 			finally
@@ -180,7 +186,7 @@ namespace PODirectory
 		{
 			Hashtable ht;
 			SqlCommand cmdUsers;
-			SqlDataReader users;
+			SqlDataReader users = null;
 			// The row count only presizes the table; a duplicate idUser from the view makes ht.Add
 			// throw.
 			int htSize = TableRowCount(userDbUserView, conMC);
@@ -190,9 +196,8 @@ namespace PODirectory
 				ht = new Hashtable(htSize);
 				string mcCmd = "Select idUser from " + userDbUserView;
 				cmdUsers = new SqlCommand(mcCmd, conMC);
-				// CommandBehavior.CloseConnection closes conMC when this reader closes, so any
-				// later query on conMC in the same object needs it reopened.
-				users = cmdUsers.ExecuteReader(CommandBehavior.CloseConnection);
+				// conMC stays open when this reader closes, for the object's later queries.
+				users = cmdUsers.ExecuteReader(CommandBehavior.Default);
 				while(users.Read())
 					ht.Add(users["idUser"].ToString(), "");
 				users.Close();
@@ -204,6 +209,8 @@ namespace PODirectory
 			finally
 			{
 				cmdUsers  = null;
+				// A reader left open by an exception would block every later command on conMC.
+				if(users != null) users.Close();
 				users	 = null;
 			}
 
@@ -219,7 +226,7 @@ namespace PODirectory
 			mcSql.AppendFormat("SELECT strFirstName, strLastName FROM {0} WHERE idUser = @idUser\n", userDbUserView);
 			mcSql.AppendFormat("SELECT strKey, strValue FROM {0} WHERE idUser = @idUser", userDbParamView);
 			SqlCommand mcCmd;
-			SqlDataReader userReader;
+			SqlDataReader userReader = null;
 
 			try
 			{
@@ -251,6 +258,7 @@ namespace PODirectory
 			finally
 			{
 				mcCmd = null;
+				if(userReader != null) userReader.Close();
 				userReader = null;
 			}
 			return userVals;
@@ -273,9 +281,8 @@ namespace PODirectory
 
 				foreach(Object row in rowsToRemove)
 				{
-					// IDs are converted to Int32 although the parameter is BigInt, so a value
-					// outside Int32 range throws here and stops the remaining deletes.
-					int userVal = Convert.ToInt32(row);
+					// IDs are converted to Int64, as the parameter is BigInt.
+					long userVal = Convert.ToInt64(row);
 					userParam.Value = userVal;
 					cmd.ExecuteNonQuery();
 				}
@@ -312,8 +319,17 @@ namespace PODirectory
 		#endregion IDirectoryCleaner Implementation
 
 		/// <summary>
-		/// The finalizer closes whichever connections are still set, as the class offers no other
-		/// close method.
+		/// Closes both connections; the finalizer then has nothing left to do.
+		/// </summary>
+		public void Dispose()
+		{
+			conDir.Close();
+			conMC.Close();
+			GC.SuppressFinalize(this);
+		}
+
+		/// <summary>
+		/// The finalizer closes whichever connections are still set when Dispose was not called.
 		/// </summary>
 		~POUsers()
 		{			
