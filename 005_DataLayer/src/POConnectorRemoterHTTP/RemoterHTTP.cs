@@ -243,11 +243,13 @@ namespace POConnectorRemoterHTTP
 				hstParam.Add("websource", e.Source);
 				hstParam.Add("webstatus", e.Status.ToString());
 				if(e.Response!=null)
+				{
 					hstParam.Add("webresponse",e.Response.ToString());
+					// An error answer's response is closed too.
+					e.Response.Close();
+				}
 				else
 					hstParam.Add("webresponse","null");
-				// An error answer's response is closed too.
-				if(e.Response!=null) e.Response.Close();
 				// returnedData is non-null only once reading the response has begun. UrlEncode
 				// keeps the partial text inside one parameter value.
 				if(returnedData!=null)
