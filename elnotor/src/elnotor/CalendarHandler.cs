@@ -59,12 +59,12 @@ namespace elnotor
 
 		public override string ExecuteQuery(string userId, string serverName, string cmd, string iid, string data)
 		{
-            int[]	c	= null;
-            string[]	v	= null;
+            int[]	keys	= null;
+            string[]	values	= null;
 
 			try
 			{
-	            GetParameters(data, out c, out v);
+	            GetParameters(data, out keys, out values);
 
 				ExCalendar	calendar	= new ExCalendarClass();
 				switch (cmd.ToUpper())
@@ -75,11 +75,11 @@ namespace elnotor
 				}
 				case CMD_ADD:
 				{
-					return	calendar.Add(serverName, user, userId, PROVIDER_EXCHANGE, ref c, ref v);
+					return	calendar.Add(serverName, user, userId, PROVIDER_EXCHANGE, ref keys, ref values);
 				}
 				case CMD_EDIT:
 				{
-					return	calendar.Edit(serverName, user, userId, iid, PROVIDER_EXCHANGE, ref c, ref v);
+					return	calendar.Edit(serverName, user, userId, iid, PROVIDER_EXCHANGE, ref keys, ref values);
 				}
 				case CMD_DELETE:
 				{

@@ -49,8 +49,8 @@ namespace elnotor
 			GetXmlData(data);
 
 			int ni=0;
-			keys = new int[(uint)table.Count];
-			values = new string[(uint)table.Count];
+			keys = new int[table.Count];
+			values = new string[table.Count];
 			foreach(DictionaryEntry entry in table)
 			{
 				keys[ni] = (int)entry.Key;
@@ -66,15 +66,15 @@ namespace elnotor
 									string command,
 									string message)
 		{
-			StringBuilder m_Error = new StringBuilder();
-			m_Error.Append("<MoExch><Response code=\"1\" /><Result>");
-			m_Error.AppendFormat("<Remarks>{0}</Remarks>",SecurityElement.Escape(remarks));
-			m_Error.AppendFormat("<Module>{0}</Module>",SecurityElement.Escape(module));
-			m_Error.AppendFormat("<Command>{0}</Command>",SecurityElement.Escape(command));
-			m_Error.Append("<Total>0</Total>");
-			m_Error.AppendFormat("<Error><ErrId>{0}</ErrId><ErrDesc>{1}</ErrDesc></Error>",0,SecurityElement.Escape(message));
-			m_Error.Append("</Result></MoExch>");
-			return m_Error.ToString();
+			StringBuilder error = new StringBuilder();
+			error.Append("<MoExch><Response code=\"1\" /><Result>");
+			error.AppendFormat("<Remarks>{0}</Remarks>",SecurityElement.Escape(remarks));
+			error.AppendFormat("<Module>{0}</Module>",SecurityElement.Escape(module));
+			error.AppendFormat("<Command>{0}</Command>",SecurityElement.Escape(command));
+			error.Append("<Total>0</Total>");
+			error.AppendFormat("<Error><ErrId>{0}</ErrId><ErrDesc>{1}</ErrDesc></Error>",0,SecurityElement.Escape(message));
+			error.Append("</Result></MoExch>");
+			return error.ToString();
 		}
 
 		public static string FormatDate(string s)

@@ -84,25 +84,25 @@ namespace elnotor
 		public override string
 			ExecuteQuery(string userId, string serverName, string cmd, string iid, string data)
 		{
-            int[]	c	= null;
-            string[]	v	= null;
+            int[]	keys	= null;
+            string[]	values	= null;
 
 			try
 			{
 	            // GetParameters must run first, because it fills both the user field and the
 	            // key/value arrays that the component calls use.
-	            GetParameters(data, out c, out v);
+	            GetParameters(data, out keys, out values);
 
 				ExContacts	contacts	= new ExContactsClass();
 				switch (cmd.ToUpper())
 				{
 				case CMD_ADD:
 				{
-					return	contacts.Add(serverName, user, userId, PROVIDER_EXCHANGE, ref c, ref v);
+					return	contacts.Add(serverName, user, userId, PROVIDER_EXCHANGE, ref keys, ref values);
 				}
 				case CMD_EDIT:
 				{
-					return	contacts.Edit(serverName, user, userId, iid, PROVIDER_EXCHANGE, ref c, ref v);
+					return	contacts.Edit(serverName, user, userId, iid, PROVIDER_EXCHANGE, ref keys, ref values);
 				}
 				case CMD_SHOW:
 				{

@@ -104,20 +104,20 @@ namespace elnotor
 				{					
 					case ID_INBOX:
 					case ID_UINBOX:
-                        ElnoTorBTI.ExMail ExMessge = new ElnoTorBTI.ExMailClass();
+                        ElnoTorBTI.ExMail ExMessage = new ElnoTorBTI.ExMailClass();
 						if( cmd.ToUpper() == RequestHandler.CMD_LIST_ALL ) 
 						{
-							return ExMessge.ListAll(serverName, user, userId, "default", PROVIDER_EXCHANGE, "107", filter, sortBy, start, count);				
+							return ExMessage.ListAll(serverName, user, userId, "default", PROVIDER_EXCHANGE, "107", filter, sortBy, start, count);				
 						}
 						else	// CMD_LIST Used.
 						{
-							return ExMessge.List(serverName, user, userId, "default", PROVIDER_EXCHANGE, "107", filter, sortBy, start, count);
+							return ExMessage.List(serverName, user, userId, "default", PROVIDER_EXCHANGE, "107", filter, sortBy, start, count);
 						}
 					case ID_CONTACTS:
 					case ID_UCONTACTS:
 					{
-						ElnoTorBTI.ExContacts ExContact1 = new ElnoTorBTI.ExContactsClass();
-						return ExContact1.List(serverName, user, userId, "default", PROVIDER_EXCHANGE, filterType, filter, sortBy, start, count);
+						ElnoTorBTI.ExContacts ExContact = new ElnoTorBTI.ExContactsClass();
+						return ExContact.List(serverName, user, userId, "default", PROVIDER_EXCHANGE, filterType, filter, sortBy, start, count);
 					}
 					case ID_TASKS:
 					case ID_UTASKS:
@@ -138,8 +138,8 @@ namespace elnotor
 					}
 					case ID_GAL:
 					{
-						ElnoTorBTI.ExGAL ExGante1 = new ElnoTorBTI.ExGALClass();
-						return ExGante1.List(serverName, user, userId, "default", PROVIDER_EXCHANGE, filterType , filter, sortBy, start, count);
+						ElnoTorBTI.ExGAL ExGal = new ElnoTorBTI.ExGALClass();
+						return ExGal.List(serverName, user, userId, "default", PROVIDER_EXCHANGE, filterType , filter, sortBy, start, count);
 					}
 				}				
 				return Formatter.FormatError("", "FolderHandler", cmd, "Command Not Supported");

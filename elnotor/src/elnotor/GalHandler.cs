@@ -19,12 +19,12 @@ namespace elnotor
 		public override string
 			ExecuteQuery(string userId, string serverName, string cmd, string iid, string xml)
 		{
-            int[]	c	= null;
-            string[]	v	= null;
+            int[]	keys	= null;
+            string[]	values	= null;
 
 			try
 			{
-	            GetParameters(xml, out c, out v);
+	            GetParameters(xml, out keys, out values);
 
 				ExGAL	gal	= new ExGALClass();
 				// The cmd value does not select an action here; it only appears in the error text.

@@ -98,20 +98,20 @@ namespace elnotor
 							case ACTION_ACCEPT:
 								{
 									// Exchange COM Operator
-									ElnoTorBTI.ExCalendar ExMesg = new ElnoTorBTI.ExCalendarClass();
-									return ExMesg.Accept(serverName, user, userId, iid, PROVIDER_EXCHANGE, ref keys, ref strValues);
+									ElnoTorBTI.ExCalendar oExCalendar = new ElnoTorBTI.ExCalendarClass();
+									return oExCalendar.Accept(serverName, user, userId, iid, PROVIDER_EXCHANGE, ref keys, ref strValues);
 								}
 							case ACTION_DECLINE:
 								{
 									// Exchange COM Operator
-									ElnoTorBTI.ExCalendar ExMesg = new ElnoTorBTI.ExCalendarClass();
-									return ExMesg.Decline(serverName, user, userId, iid, PROVIDER_EXCHANGE, ref keys, ref strValues);
+									ElnoTorBTI.ExCalendar oExCalendar = new ElnoTorBTI.ExCalendarClass();
+									return oExCalendar.Decline(serverName, user, userId, iid, PROVIDER_EXCHANGE, ref keys, ref strValues);
 								}
 							case ACTION_TENTATIVE:
 								{
 									// Exchange COM Operator
-									ElnoTorBTI.ExCalendar ExMesg = new ElnoTorBTI.ExCalendarClass();
-									return ExMesg.Tentative(serverName, user, userId, iid, PROVIDER_EXCHANGE, ref keys, ref strValues);
+									ElnoTorBTI.ExCalendar oExCalendar = new ElnoTorBTI.ExCalendarClass();
+									return oExCalendar.Tentative(serverName, user, userId, iid, PROVIDER_EXCHANGE, ref keys, ref strValues);
 								}	
 							default:
 								return Formatter.FormatError("", "MailHandler", cmd, "Action \"" + action + "\" Not Supported");
@@ -167,23 +167,22 @@ namespace elnotor
 						case DELIVERED: break;
 						case ATTACHMENT: table.Add( KEY_ATTACHMENT, nd.InnerText);break;
 						case TO       : 
-							string to = "";
-							if( (helpNode = nd.SelectSingleNode(to + EMAIL)) != null )
+							if( (helpNode = nd.SelectSingleNode(EMAIL)) != null )
 							{
 								if( table.ContainsKey( KEY_TO ) )
 								{
 									if (helpNode.InnerText == "")
-										helpNode = nd.SelectSingleNode(to + NAME) ?? helpNode;
+										helpNode = nd.SelectSingleNode(NAME) ?? helpNode;
 									table[ KEY_TO ] = table[ KEY_TO ] + ";" + helpNode.InnerText + "|#|0";
 								}
 								else
 								{
 									if (helpNode.InnerText == "")
-										helpNode = nd.SelectSingleNode(to + NAME) ?? helpNode;
+										helpNode = nd.SelectSingleNode(NAME) ?? helpNode;
 									table.Add( KEY_TO, helpNode.InnerText + "|#|0");
 								}
 							}
-							else if( (helpNode = nd.SelectSingleNode(to + NAME)) != null )
+							else if( (helpNode = nd.SelectSingleNode(NAME)) != null )
 							{
 								if( table.ContainsKey( KEY_TO ) )
 									table[ KEY_TO ] = table[ KEY_TO ] + ";" + helpNode.InnerText + "|#|0";
@@ -192,23 +191,22 @@ namespace elnotor
 							}
 							break;
 						case CC       : 
-							string cc = "";
-							if( (helpNode = nd.SelectSingleNode(cc + EMAIL)) != null)
+							if( (helpNode = nd.SelectSingleNode(EMAIL)) != null)
 							{
 								if( table.ContainsKey( KEY_CC ) )
 								{
 									if (helpNode.InnerText == "")
-										helpNode = nd.SelectSingleNode(cc + NAME) ?? helpNode;
+										helpNode = nd.SelectSingleNode(NAME) ?? helpNode;
 									table[ KEY_CC ] = table[ KEY_CC ] + ";" + helpNode.InnerText + "|#|0";
 								}
 								else
 								{
 									if (helpNode.InnerText == "")
-										helpNode = nd.SelectSingleNode(cc + NAME) ?? helpNode;
+										helpNode = nd.SelectSingleNode(NAME) ?? helpNode;
 									table.Add( KEY_CC, helpNode.InnerText + "|#|0");
 								}
 							}
-							else if( (helpNode = nd.SelectSingleNode(cc + NAME)) != null )
+							else if( (helpNode = nd.SelectSingleNode(NAME)) != null )
 							{
 								if( table.ContainsKey( KEY_CC ) )
 									table[ KEY_CC ] = table[ KEY_CC ] + ";" + helpNode.InnerText + "|#|0";
@@ -217,23 +215,22 @@ namespace elnotor
 							}
 							break;
 						case BCC      : 
-							string bcc = "";
-							if( (helpNode = nd.SelectSingleNode(bcc + EMAIL)) != null)
+							if( (helpNode = nd.SelectSingleNode(EMAIL)) != null)
 							{
 								if( table.ContainsKey( KEY_BCC ) )
 								{
 									if (helpNode.InnerText == "")
-										helpNode = nd.SelectSingleNode(bcc + NAME) ?? helpNode;
+										helpNode = nd.SelectSingleNode(NAME) ?? helpNode;
 									table[ KEY_BCC ] = table[ KEY_BCC ] + ";" + helpNode.InnerText + "|#|0";
 								}
 								else
 								{
 									if (helpNode.InnerText == "")
-										helpNode = nd.SelectSingleNode(bcc + NAME) ?? helpNode;
+										helpNode = nd.SelectSingleNode(NAME) ?? helpNode;
 									table.Add( KEY_BCC, helpNode.InnerText + "|#|0");
 								}
 							}
-							else if( (helpNode = nd.SelectSingleNode(bcc + NAME)) != null )
+							else if( (helpNode = nd.SelectSingleNode(NAME)) != null )
 							{
 								if( table.ContainsKey( KEY_BCC ) )
 									table[ KEY_BCC ] = table[ KEY_BCC ] + ";" + helpNode.InnerText + "|#|0";

@@ -70,8 +70,7 @@ namespace elnotor
             string sModule = string.Empty;
             string sCommand = string.Empty;
 
-            HttpContext ctx = Context;
-            RequestHandler bwq = null;
+            RequestHandler handler = null;
 
             try
             {
@@ -84,15 +83,11 @@ namespace elnotor
                 string sMessage = Request[MESSAGE];
                 string sData = Request[XMLDATA];
 
-                // encoding
-                Encoding enc = Request.ContentEncoding;
-                Decoder dec = enc.GetDecoder();
-
                 // -------------------------------------
                 // ---=== Command factory selecter ===---
                 if (!Trace.IsEnabled)
                 {
-                    bwq = HandlerFactory.CreateHandler(sModule);
+                    handler = HandlerFactory.CreateHandler(sModule);
 
                     // ---------------------------------
                     // ---=== Prepare (xml) ===---
@@ -102,7 +97,7 @@ namespace elnotor
 
                     // -----------------------
                     // ---=== Execute ===---
-                    string sResponse = bwq.ExecuteQuery(sUser, sServer, sCommand, sMessage, sData);
+                    string sResponse = handler.ExecuteQuery(sUser, sServer, sCommand, sMessage, sData);
 
                     Response.Write(sResponse);
                     Response.Flush();
@@ -127,19 +122,19 @@ namespace elnotor
 
                         // Request headers
                         swSave.WriteLine("--- -- - HEADER");
-                        foreach (string sKey1 in Request.Headers.Keys)
-                            swSave.WriteLine("{0} = {1}", sKey1, IsSensitiveHeader(sKey1) ? "***" : Request.Headers[sKey1]);
+                        foreach (string sKey in Request.Headers.Keys)
+                            swSave.WriteLine("{0} = {1}", sKey, IsSensitiveHeader(sKey) ? "***" : Request.Headers[sKey]);
 
                         // Query string
                         swSave.WriteLine("--- -- - QUERY");
-                        foreach (string sKey1 in Request.QueryString.Keys)
-                            swSave.WriteLine("{0} = {1}", sKey1, Request.QueryString[sKey1]);
+                        foreach (string sKey in Request.QueryString.Keys)
+                            swSave.WriteLine("{0} = {1}", sKey, Request.QueryString[sKey]);
 
 
                         // Form body
                         swSave.WriteLine("--- -- - FORM");
-                        foreach (string sKey1 in Request.Form.Keys)
-                            swSave.WriteLine("{0} = {1}", sKey1, Request.Form[sKey1]);
+                        foreach (string sKey in Request.Form.Keys)
+                            swSave.WriteLine("{0} = {1}", sKey, Request.Form[sKey]);
 
                         swSave.WriteLine("--- -- -");
                         swSave.Flush();

@@ -34,19 +34,19 @@ namespace elnotor
 		
 		public override string ExecuteQuery(string userId, string serverName, string cmd, string iid, string data)
 		{
-            int[]	c	= null;
-            string[]	v	= null;
+            int[]	keys	= null;
+            string[]	values	= null;
 
 			try
 			{
-	            GetParameters(data, out c, out v);
+	            GetParameters(data, out keys, out values);
 
 				ExNotes	notes	= new ExNotesClass();
 				switch (cmd.ToUpper())
 				{
 				case CMD_ADD:
 				{
-					return	notes.Add(serverName, user, userId, PROVIDER_EXCHANGE, ref c, ref v);
+					return	notes.Add(serverName, user, userId, PROVIDER_EXCHANGE, ref keys, ref values);
 				}
 				case CMD_LIST:
 				{	
@@ -56,7 +56,7 @@ namespace elnotor
 				}
 				case CMD_EDIT:
 				{
-					return	notes.Edit(serverName, user, userId, iid, PROVIDER_EXCHANGE, ref c, ref v);
+					return	notes.Edit(serverName, user, userId, iid, PROVIDER_EXCHANGE, ref keys, ref values);
 				}
 				case CMD_SHOW:
 				{

@@ -53,23 +53,23 @@ namespace elnotor
 		
 		public override string ExecuteQuery(string userId, string serverName, string cmd, string iid,  string data)
 		{
-            int[]	c	= null;
-            string[]	v	= null;
+            int[]	keys	= null;
+            string[]	values	= null;
 
 			try
 			{
-	            GetParameters(data, out c, out v);
+	            GetParameters(data, out keys, out values);
 
 				ExTasks	tasks	= new ExTasksClass();
 				switch (cmd.ToUpper())
 				{
 				case CMD_ADD:
 				{
-					return	tasks.Add(serverName, user, userId, PROVIDER_EXCHANGE, ref c, ref v);
+					return	tasks.Add(serverName, user, userId, PROVIDER_EXCHANGE, ref keys, ref values);
 				}
 				case CMD_EDIT:
 				{
-					return	tasks.Edit(serverName, user, userId, iid, PROVIDER_EXCHANGE, ref c, ref v);
+					return	tasks.Edit(serverName, user, userId, iid, PROVIDER_EXCHANGE, ref keys, ref values);
 				}
 				case CMD_SHOW:
 				{
