@@ -90,21 +90,21 @@ namespace fwScheduler.Service
 		/// </summary>
 		private void GetExServerName()
 		{
-			bool waitingTreatment = false;
-			StoreInfoClass infoclass = null;
+			bool serverNameFound = false;
+			StoreInfoClass storeInfo = null;
 
 			try
 			{
 				// The loop retries every 2 s until a server name arrives or StopService clears
 				// workerRunning. Both the COM object creation and an empty server name lead to
 				// another try.
-				while ( !waitingTreatment && workerRunning )
+				while ( !serverNameFound && workerRunning )
 				{
-					if ( infoclass == null )
+					if ( storeInfo == null )
 					{
 						try
 						{
-							infoclass = new StoreInfoClass();
+							storeInfo = new StoreInfoClass();
 						}
 						catch ( System.Runtime.InteropServices.COMException )
 						{
@@ -113,10 +113,10 @@ namespace fwScheduler.Service
 					}
 					else
 					{
-						string servername = infoclass.GetExServerName();
+						string servername = storeInfo.GetExServerName();
 						if (servername != null && (servername.Length > 0))
 						{
-							waitingTreatment = true;
+							serverNameFound = true;
 							LogInformation("Exchange Store Added:" +servername);
 							cacheHelper = new CacheHelperClass();
 							// The logon is not retried; if it throws, the catch logs it and the
@@ -135,7 +135,7 @@ namespace fwScheduler.Service
 				LogError("Failed to get Server Name: " + e.Message);
 			}
 			
-			infoclass = null;
+			storeInfo = null;
 			// Clearing workerRunning here lets StopService skip the Join once the thread has
 			// finished.
 			workerRunning = false;

@@ -40,8 +40,8 @@ namespace fwScheduler.Service
 		/// </summary>
 		protected override void OnStart(string[] args)
 		{
-			string sessionDbName = String.Empty;
-			string architectDbName = String.Empty;
+			string dbConSession = String.Empty;
+			string dbConDirectory = String.Empty;
 			int sessionTimeOut = 0;
 			string asmDirCleanerLocation = String.Empty;
 			string asmDirCleanerTypeName = String.Empty;
@@ -56,34 +56,34 @@ namespace fwScheduler.Service
 				/// Two connection strings because I could not find a way to make the connection
 				/// string don't have the database in it, so the store procedure call have the multiple
 				/// databases name it
-				sessionDbName = dbRouting.GetSessionConnection( 1 );
+				dbConSession = dbRouting.GetSessionConnection( 1 );
 				// The OLE DB "Provider=...;" entry is cut out because SqlConnection rejects that
 				// keyword. The entry runs from "Provider" up to the next ';', or to the end of the
 				// string when it is the last one with no ';' after it.
-				int indexOf = sessionDbName.IndexOf("Provider");
+				int indexOf = dbConSession.IndexOf("Provider");
 				if (indexOf != -1)
 				{
-					int endIndexOf = sessionDbName.IndexOf(";", indexOf);
+					int endIndexOf = dbConSession.IndexOf(";", indexOf);
 					if (endIndexOf == -1)
-						endIndexOf = sessionDbName.Length - 1;
+						endIndexOf = dbConSession.Length - 1;
 					if (indexOf == 0)
-						sessionDbName = sessionDbName.Substring(endIndexOf + 1);
+						dbConSession = dbConSession.Substring(endIndexOf + 1);
 					else
-						sessionDbName = sessionDbName.Substring(0, indexOf) + sessionDbName.Substring(endIndexOf + 1);
+						dbConSession = dbConSession.Substring(0, indexOf) + dbConSession.Substring(endIndexOf + 1);
 				}
 
 				// The directory string gets the same Provider stripping, for the same reason.
-				architectDbName = dbRouting.GetDirectoryConnection();
-				indexOf = architectDbName.IndexOf("Provider");
+				dbConDirectory = dbRouting.GetDirectoryConnection();
+				indexOf = dbConDirectory.IndexOf("Provider");
 				if (indexOf != -1)
 				{
-					int endIndexOf = architectDbName.IndexOf(";", indexOf);
+					int endIndexOf = dbConDirectory.IndexOf(";", indexOf);
 					if (endIndexOf == -1)
-						endIndexOf = architectDbName.Length - 1;
+						endIndexOf = dbConDirectory.Length - 1;
 					if (indexOf == 0)
-						architectDbName = architectDbName.Substring(endIndexOf + 1);
+						dbConDirectory = dbConDirectory.Substring(endIndexOf + 1);
 					else
-						architectDbName = architectDbName.Substring(0, indexOf) + architectDbName.Substring(endIndexOf + 1);
+						dbConDirectory = dbConDirectory.Substring(0, indexOf) + dbConDirectory.Substring(endIndexOf + 1);
 				}
 
 				dirRunCleanJobAt = DateTime.Now;
@@ -96,7 +96,7 @@ namespace fwScheduler.Service
 
 				// The cleaner location, type name and run time are passed to the worker, but the
 				// worker constructor does not store them.
-				workerReference = new ScheduledWorker( sessionDbName, architectDbName, sessionTimeOut, "Scheduled Worker", "Cleans the Session Database", asmDirCleanerLocation, asmDirCleanerTypeName, dirRunCleanJobAt, cacheMailSession);
+				workerReference = new ScheduledWorker( dbConSession, dbConDirectory, sessionTimeOut, "Scheduled Worker", "Cleans the Session Database", asmDirCleanerLocation, asmDirCleanerTypeName, dirRunCleanJobAt, cacheMailSession);
 
 				workerReference.StartService();
 			}
