@@ -71,9 +71,9 @@ namespace POConnectorRemoterHTTP
 			try
 			{
 				rwl.AcquireWriterLock(TimeSpan.FromMilliseconds(ML_LOCK_TIMESPAN));
-				POConfigFile ConfigFile = new POConfigFile();
-				configFileName = ConfigFile.getConfigFileName();
-				ConfigFile = null;
+				POConfigFile configFile = new POConfigFile();
+				configFileName = configFile.getConfigFileName();
+				configFile = null;
 
 				//call the cache Function
 				SetCache();

@@ -40,19 +40,19 @@ namespace POConfig
 		/// </remarks>
 		public POConfigFile()
 		{
-			fwSystemSettingsNET.SystemSettingsClass so = null;
+			fwSystemSettingsNET.SystemSettingsClass systemSettings = null;
 			
 			try 
 			{
-				so = new fwSystemSettingsNET.SystemSettingsClass();
+				systemSettings = new fwSystemSettingsNET.SystemSettingsClass();
 				// The constructor only stores the path. No file is opened until Load or GetSection
 				// runs.
-				configFileName = so.SettingGet(MS_POCONFIGVARNAME);
+				configFileName = systemSettings.SettingGet(MS_POCONFIGVARNAME);
 
 			}
 			finally
 			{
-				so = null;
+				systemSettings = null;
 			}
 		}
 
@@ -274,26 +274,26 @@ namespace POConfig
 		/// 
 		private Hashtable GetNodes(string xPathString)
 		{
-			XmlNodeList xNode;
+			XmlNodeList xNodes;
 			Hashtable retHashtable = new Hashtable();
 			
 			try 
 			{
-				xNode = configFile.SelectNodes(xPathString);
+				xNodes = configFile.SelectNodes(xPathString);
 
-				foreach (XmlNode xn in xNode)
+				foreach (XmlNode xn in xNodes)
 				{
 					// Only nodes with zero or one child, such as a plain text value, become
 					// entries. Elements with two or more children are skipped. Add throws if two
 					// kept nodes share a name.
 					if (xn.ChildNodes.Count < 2)
-						retHashtable.Add(xn.Name.ToString(), xn.InnerText);											
+						retHashtable.Add(xn.Name, xn.InnerText);											
 				}
 
 			}
 			finally
 			{
-				xNode = null;
+				xNodes = null;
 			}
 
 			return retHashtable;
@@ -312,14 +312,14 @@ namespace POConfig
 		private Hashtable GetUserDBSection()
 		{
 			Hashtable retHashtable = new Hashtable();
-			XmlNodeList xNode;
+			XmlNodeList xNodes;
 			string strXmlPath = MS_POCKETOFFICE_ROOT_PATH + "/PocketOfficeProvisioningDB/*";
 
 			try 
 			{
-				xNode = configFile.SelectNodes(strXmlPath);
+				xNodes = configFile.SelectNodes(strXmlPath);
 				
-				foreach (XmlNode xn in xNode)
+				foreach (XmlNode xn in xNodes)
 				{
 					// Database entries may have several child settings. Each child becomes its own
 					// entry instead of being dropped as in GetNodes.
@@ -339,7 +339,7 @@ namespace POConfig
 			}
 			finally
 			{
-				xNode = null;
+				xNodes = null;
 			}
 
 			return retHashtable;
